@@ -1,0 +1,1 @@
+CREATE TABLE Company (Company varchar(8) NOT NULL, Name varchar(50) NULL);
