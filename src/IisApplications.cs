@@ -20,14 +20,16 @@ namespace Brironix.BraraLia.EnvironmentDetection
             {
                 // Dynamic binding is needed because the ServerManager type is only known through
                 // reflection.
-                dynamic serverManager = NewServerManager();
-                foreach (dynamic site in serverManager.Sites)
+                using (dynamic serverManager = NewServerManager())
                 {
-                    foreach (dynamic application in site.Applications)
+                    foreach (dynamic site in serverManager.Sites)
                     {
-                        yield return new IisApplication(
-                            application.ApplicationPoolName,
-                            WebConfigPathsOf(application));
+                        foreach (dynamic application in site.Applications)
+                        {
+                            yield return new IisApplication(
+                                application.ApplicationPoolName,
+                                WebConfigPathsOf(application));
+                        }
                     }
                 }
             }

@@ -1,6 +1,7 @@
 // Stand-in for IIS's Microsoft.Web.Administration assembly, which no package registry serves: it
 // reads config/applicationHost.config beside its own dll, as IIS keeps it, and has only the members
 // that the library calls.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -8,7 +9,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
 {
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         public IList<Site> Sites { get; }
 
@@ -19,6 +20,11 @@ namespace Microsoft.Web.Administration
                 .Descendants("sites").Elements("site")
                 .Select(site => new Site(site))
                 .ToList();
+        }
+
+        /// <summary>Disposable as IIS's is; the configuration is read whole, so nothing is held open.</summary>
+        public void Dispose()
+        {
         }
     }
 
