@@ -29,25 +29,25 @@ namespace Brironix.BraraLia.EnvironmentDetection
         public static string SqlServerVersionFor(string connectionString)
         {
             var resultSet = ExecuteQuery(connectionString, "SELECT @@version");
-            var versions = (string)resultSet.Tables[0].Rows[0][0];
+            var versionText = (string)resultSet.Tables[0].Rows[0][0];
             // The version text spans several lines; only the first names the product.
-            var firstLine = versions.Split('\r', '\n')[0];
+            var firstLine = versionText.Split('\r', '\n')[0];
             // Falls back to the raw first line when no known version prefix matches.
             return KnownSqlDatabaseVersions.All.FirstOrDefault(version => firstLine.StartsWith(version)) ?? firstLine;
         }
 
-        public static DataSet ExecuteQuery(string connectionString, string sqlCommand)
+        public static DataSet ExecuteQuery(string connectionString, string commandText)
         {
             var dataSet = new DataSet();
             using (var sqlConnection = new SqlConnection(connectionString))
             {
                 sqlConnection.Open();
 
-                using (var sqlCommandInstance = new SqlCommand(sqlCommand, sqlConnection))
+                using (var sqlCommand = new SqlCommand(commandText, sqlConnection))
                 {
                     // Zero disables the command timeout, so a query may wait indefinitely.
-                    sqlCommandInstance.CommandTimeout = 0;
-                    new SqlDataAdapter(sqlCommandInstance).Fill(dataSet);
+                    sqlCommand.CommandTimeout = 0;
+                    new SqlDataAdapter(sqlCommand).Fill(dataSet);
                 }
 
                 sqlConnection.Close();
