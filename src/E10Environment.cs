@@ -142,8 +142,7 @@ namespace Brironix.BraraLia.EnvironmentDetection
         {
             try
             {
-                var entityConnection = new EntityConnectionStringBuilder(entityConnectionString);
-                return entityConnection.ProviderConnectionString;
+                return new EntityConnectionStringBuilder(entityConnectionString).ProviderConnectionString;
             }
             catch (Exception exception)
             {

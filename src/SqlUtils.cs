@@ -12,8 +12,7 @@ namespace Brironix.BraraLia.EnvironmentDetection
         /// </summary>
         public static string DbNameFrom(string connectionString)
         {
-            var stringBuilder = new SqlConnectionStringBuilder(connectionString);
-            return stringBuilder.InitialCatalog;
+            return new SqlConnectionStringBuilder(connectionString).InitialCatalog;
         }
 
         public static bool IsForBrironixUnicodeDb(string connectionString)
