@@ -38,7 +38,7 @@ namespace Brironix.BraraLia.EnvironmentDetection
         private static object NewServerManager()
         {
             var serverManagerType = MicrosoftWebAdministration.GetType("Microsoft.Web.Administration.ServerManager");
-            var serverManagerConstructor = serverManagerType.GetConstructor(new Type[0]);
+            var serverManagerConstructor = serverManagerType.GetConstructor(Type.EmptyTypes);
             return serverManagerConstructor.Invoke(new object[0]);
         }
 
