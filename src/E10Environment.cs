@@ -233,8 +233,7 @@ namespace Brironix.BraraLia.EnvironmentDetection
 
         LicenseSource DefaultLicenseSourceFor(string version)
         {
-            // A plain prefix test, so "10.0.5" matches while "10.1" and "10.00" would also be
-            // judged by their leading characters.
+            // A plain prefix test, so "10.0.5" and "10.00" match while "10.1" does not.
             if (version.StartsWith("10.0"))
             {
                 return LicenseSource.FileSystem;
